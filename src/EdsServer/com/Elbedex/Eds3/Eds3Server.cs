@@ -19,7 +19,7 @@ namespace com.elbedex.Eds3
         public const int DUN_GEN_SEED_ERROR = int.MaxValue;
         public const int SPAWN_ID_ERROR = int.MaxValue;
 
-        public const string TEST_URL = "http://www.google.com";
+        public static string TEST_URL = "http://www.google.com";
 
         public const int MIB_INT = 1048576;
         public const int KIB_INT = 1024;
