@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace com.elbedex.Eds3.tests
@@ -26,7 +27,9 @@ namespace com.elbedex.Eds3.tests
 			StartServer();
 			UdpClient c = Player();
 			Ask(c, Msg(0), 1);
-			foreach (string cmd in new string[] { "help", "netstats", "listrooms", "listplayers-0", "listplayers", "listlagplayers" })
+			server.ProcessCmd("listrooms");
+			string idx = Regex.Match(Output(), "RoomIdx: (\\d+)").Groups[1].Value;
+			foreach (string cmd in new string[] { "help", "netstats", "listplayers-" + idx, "listlagplayers-" + idx, "listplayers", "listlagplayers" })
 			{
 				server.ProcessCmd(cmd);
 			}

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using com.elbedex.Eds3.bhw;
+using com.elbedex.Eds3.unity;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,6 +25,7 @@ namespace com.elbedex.Eds3.tests
 		private readonly TextWriter oldOut = Console.Out;
 		private readonly TextReader oldIn = Console.In;
 		private readonly string oldDir = Environment.CurrentDirectory;
+		private readonly string dir = Directory.CreateTempSubdirectory("eds3-").FullName;
 		private readonly string oldUrl = Eds3Server.TEST_URL;
 		private readonly bool oldDriven = Eds3Server.SERVER_DRIVEN_MODE_ON;
 		private readonly bool oldAsync = Eds3Server.ASYNC_ON;
@@ -33,7 +35,7 @@ namespace com.elbedex.Eds3.tests
 
 		protected ServerTest()
 		{
-			Environment.CurrentDirectory = Directory.CreateTempSubdirectory("eds3-").FullName;
+			Environment.CurrentDirectory = dir;
 			Eds3Server.SERVER_DRIVEN_MODE_ON = true;
 			Eds3Server.ASYNC_ON = false;
 			Eds3Server.TEST_URL = "http://127.0.0.1:" + port + "/";
@@ -54,6 +56,7 @@ namespace com.elbedex.Eds3.tests
 			Eds3Client.NOT_UNITY = oldNotUnity;
 			Eds3Client.MOCK_MODE_ON = oldMock;
 			Eds3Client.OBJ_SER_MODE = oldClientSer;
+			try { Directory.Delete(dir, true); } catch (Exception) { }
 		}
 
 		protected string Output()
@@ -136,6 +139,13 @@ namespace com.elbedex.Eds3.tests
 		protected static long Now()
 		{
 			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+		}
+
+		protected static byte[] Objects(int count, int playerId)
+		{
+			List<byte> b = new List<byte>();
+			for (int i = 0; i < count; i++) { b.AddRange(new GameObjectWrapperDefault(true, playerId).Serialize()); }
+			return b.ToArray();
 		}
 
 		protected static int Int(byte[] b, int at)

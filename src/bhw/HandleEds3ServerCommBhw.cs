@@ -20,7 +20,7 @@ namespace com.elbedex.Eds3.bhw
         public void HandleEds3ServerInit(Eds3Server eds3server){}
 
         public byte[] HandleObjPublication(byte[] dataIn, int dataLen, Eds3Server eds3server) {
-            return null;
+            return dataIn;
         } // End HandleObjPublication
 	} // End HandleEds3ServerCommBhw class
 } // End EDS3:BHW namespace

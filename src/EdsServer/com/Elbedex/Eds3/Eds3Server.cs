@@ -640,7 +640,7 @@ namespace com.elbedex.Eds3
                     this.wr("Scanning " + l + " rooms...");
                     for(int i = 0; i < l; i++)
                     {
-                        this.wr("RoomIdx: " + (i+1)); this.wr(this.gameRooms[i].ToString());
+                        this.wr("RoomIdx: " + i); this.wr(this.gameRooms[i].ToString());
                     }
                 }
                 else if(cmd.IndexOf("listplayers") != -1) {
@@ -723,6 +723,7 @@ namespace com.elbedex.Eds3
             this.CloseAllClients(true);
             try { Thread.Sleep(3000); } catch (Exception) { };
             this.shuttingDown = true;
+            this.CloseDebugFile();
         }
 
         public void Start()
