@@ -98,9 +98,9 @@ namespace com.elbedex.Eds3.tests
 		}
 
 		// A client of the test's own: one UDP socket is one player (ip:port).
-		protected UdpClient Player()
+		protected UdpClient Player(int localPort = 0)
 		{
-			UdpClient c = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			UdpClient c = new UdpClient(new IPEndPoint(IPAddress.Loopback, localPort));
 			c.Client.ReceiveTimeout = 300;
 			players.Add(c);
 			return c;

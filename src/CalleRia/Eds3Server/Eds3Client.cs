@@ -1446,7 +1446,7 @@ namespace com.elbedex.Eds3
                                 }
                                 if (commH != null)
                                 {
-                                    commH.HandleDeserializeGameObjectWrapper(serializedObjsLen, serverSeedResponse1, data1, gomStart, gomLen, this, gow);
+                                    commH.HandleDeserializeGameObjectWrapper(serializedObjsLen, serverSeedResponse1, data1, (gomStart - gowStatic.GetTotalLength()), gomLen, this, gow);
                                 }
                             }
                             wr(clientId + ": Deserialized " + gomLen + " game objects.");

@@ -92,7 +92,7 @@ namespace com.elbedex.Eds3
 
         public void LogMsgStats(MsgStats stats)
         {
-            if (this.msgStats.Count > MAX_MSG_STATS)
+            if (this.msgStats.Count >= MAX_MSG_STATS)
             {
                 this.msgStats.RemoveAt(0);
             }
