@@ -134,6 +134,10 @@ namespace com.elbedex.Eds3.tests
 			b.GetNetworkGameObjects()[2].SetX(99f);
 			Assert.False(b.NetworkGameObjectsEquals(a));
 			Assert.False(a.NetworkGameObjectsEquals(b));
+
+			GameObjectManagerDefault more = Manager(4, 3);
+			Assert.False(a.NetworkGameObjectsEquals(more) || more.NetworkGameObjectsEquals(a));
+			Assert.False(a.GameObjectsEquals(more) || more.GameObjectsEquals(a));
 		}
 
 		private class Hooks : HandleGameObjectWrapperSerialization
@@ -187,6 +191,10 @@ namespace com.elbedex.Eds3.tests
 				Assert.Equal(1e-300, Converter.toDouble(Converter.toByte(1e-300, reversed), reversed));
 			}
 			Assert.Equal("3sdE", Converter.toString(Converter.toByte("Eds3", true)));
+			Assert.Equal(Converter.toByte(-2.5f).Reverse(), Converter.toByte(-2.5f, true));
+			Assert.Equal(Converter.toByte(1e-300).Reverse(), Converter.toByte(1e-300, true));
+			Assert.Equal(-2.5f, Converter.toFloat(Converter.toByte(-2.5f).Reverse().ToArray(), true));
+			Assert.Equal(1e-300, Converter.toDouble(Converter.toByte(1e-300).Reverse().ToArray(), true));
 		}
 
 		private class Log : HandleDebugOut

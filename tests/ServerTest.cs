@@ -32,6 +32,9 @@ namespace com.elbedex.Eds3.tests
 		private readonly bool oldNotUnity = Eds3Client.NOT_UNITY;
 		private readonly bool oldMock = Eds3Client.MOCK_MODE_ON;
 		private readonly Eds3Client.Eds3ClientObjSerMode oldClientSer = Eds3Client.OBJ_SER_MODE;
+		private readonly bool oldClientDriven = Eds3Client.SERVER_DRIVEN_MODE_ON;
+		private readonly bool oldWaitForDrop = Eds3Client.WAIT_FOR_DROP_CLIENT_RESPONSE;
+		private readonly int oldClientTimeout = Eds3Client.SO_TIMEOUT_MS;
 
 		protected ServerTest()
 		{
@@ -56,6 +59,9 @@ namespace com.elbedex.Eds3.tests
 			Eds3Client.NOT_UNITY = oldNotUnity;
 			Eds3Client.MOCK_MODE_ON = oldMock;
 			Eds3Client.OBJ_SER_MODE = oldClientSer;
+			Eds3Client.SERVER_DRIVEN_MODE_ON = oldClientDriven;
+			Eds3Client.WAIT_FOR_DROP_CLIENT_RESPONSE = oldWaitForDrop;
+			Eds3Client.SO_TIMEOUT_MS = oldClientTimeout;
 			try { Directory.Delete(dir, true); } catch (Exception) { }
 		}
 
@@ -111,10 +117,10 @@ namespace com.elbedex.Eds3.tests
 			return ((IPEndPoint)c.Client.LocalEndPoint).Port;
 		}
 
-		// Sends one datagram and returns the answers, up to `count`, or all of them until the server is quiet.
+		// Sends one datagram (none when null) and returns the answers, up to `count`, or all of them until the server is quiet.
 		protected List<byte[]> Ask(UdpClient c, byte[] msg, int count = int.MaxValue)
 		{
-			c.Send(msg, msg.Length, "127.0.0.1", port);
+			if (msg != null) { c.Send(msg, msg.Length, "127.0.0.1", port); }
 			List<byte[]> ret = new List<byte[]>();
 			IPEndPoint from = null;
 			try { while (ret.Count < count) { ret.Add(c.Receive(ref from)); } } catch (SocketException) { }

@@ -94,6 +94,22 @@ namespace com.elbedex.Eds3.tests
 		}
 
 		[Fact]
+		public void AsyncModeAnswersEachOfManyDatagramsArrivingTogetherToItsOwnSender()
+		{
+			Eds3Server.ASYNC_ON = true;
+			StartServer();
+			List<UdpClient> players = Enumerable.Range(0, 12).Select(i => Player()).ToList();
+			List<byte[]> answers = null;
+			foreach (byte id in new byte[] { 0 }.Concat(Enumerable.Repeat((byte)2, 10)))
+			{
+				foreach (UdpClient c in players) { byte[] m = Msg(id); c.Send(m, m.Length, "127.0.0.1", port); }
+				answers = players.Select(c => Ask(c, null, 1).Single()).ToList();
+				Assert.All(answers, d => Assert.Equal(id + 1, d[0]));
+			}
+			Assert.Equal(Enumerable.Range(1, 12), answers.Select(d => Int(d, 5)).OrderBy(i => i));
+		}
+
+		[Fact]
 		public void DropAnswersItsResultAndFreesTheSpawnIdForTheNextPlayer()
 		{
 			StartServer();
@@ -129,6 +145,22 @@ namespace com.elbedex.Eds3.tests
 			Assert.Contains("127.0.0.1:" + PortOf(a), server.GetPlayers().Keys);
 		}
 
+		[Fact]
+		public void L2InactivePlayerOutOfReachLeavesItsRoomAfter20SecondsWithOneDestroyMarker()
+		{
+			StartServer();
+			UdpClient a = Player(), silent = Player();
+			Ask(a, Msg(0), 1);
+			Ask(silent, Msg(0), 1);
+			GameRoom room = server.GetPlayers()["127.0.0.1:" + PortOf(a)];
+			Player p = room.players["127.0.0.1:" + PortOf(silent)];
+			Ask(silent, L2(2, 5000, Objects(1, 2), Now() - 25000));
+			for (int i = 0; i < 4; i++) { Ask(a, L2(1, 0, Objects(1, 1))); }
+			Assert.DoesNotContain(p, room.players.Values);
+			Assert.Equal(2 * 64, p.objPublish.Length);
+			Assert.True(HasDestroyMarker(p.objPublish, 2));
+		}
+
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
@@ -137,11 +169,14 @@ namespace com.elbedex.Eds3.tests
 			StartServer();
 			UdpClient a = Player();
 			Ask(a, Msg(0), 1);
-			byte[] msg = l2 ? L2(1, 0, Objects(1, 1)) : L1(1, Objects(1, 1));
-			Array.Copy(Converter.toByte(100000), 0, msg, l2 ? 41 : 17, 4);
-			List<byte[]> answers = Ask(a, msg);
-			Assert.Equal(2, answers.Count);
-			Assert.All(answers, d => Assert.Equal(WAITING, d));
+			foreach (int length in new int[] { 100000, -1, 2 * 64 })
+			{
+				byte[] msg = l2 ? L2(1, 0, Objects(1, 1)) : L1(1, Objects(1, 1));
+				Array.Copy(Converter.toByte(length), 0, msg, l2 ? 41 : 17, 4);
+				Assert.Equal(WAITING, Ask(a, msg).Single());
+			}
+			string ip = "127.0.0.1:" + PortOf(a);
+			Assert.Null(server.GetPlayers()[ip].players[ip].objPublish);
 		}
 
 		[Fact]
@@ -157,10 +192,14 @@ namespace com.elbedex.Eds3.tests
 				Ask(other, Msg(0), 1);
 				Ask(other, L2(i + 2, xs[i], Objects(60, i + 2)));
 			}
+			UdpClient tooLong = Player();
+			Ask(tooLong, Msg(0), 1);
+			Ask(tooLong, L2(6, 0, Objects(140, 6).Take(8950).ToArray()));
 			List<byte[]> toA = Ask(a, L2(1, 0, Objects(1, 1)));
 			List<byte[]> batches = toA.Where(d => d[0] == 10).ToList();
 			Assert.Equal(2, batches.Count);
 			Assert.All(batches, d => Assert.True(d.Length <= 9000));
+			Assert.All(batches, d => Assert.Equal(Frames(d).Sum(f => 53 + f.Item2.Length), d.Length));
 			List<(int, byte[])> frames = batches.SelectMany(Frames).ToList();
 			Assert.Equal(new int[] { 2, 3, 4 }, frames.Select(f => f.Item1).OrderBy(i => i));
 			Assert.All(frames, f => Assert.Equal(60 * 64, f.Item2.Length));
@@ -212,8 +251,8 @@ namespace com.elbedex.Eds3.tests
 			desc.Sort(new PlayerComparator(PlayerComparator.DESC));
 			List<Player> byCompareTo = new List<Player> { fast, slow, mid };
 			byCompareTo.Sort();
-			Assert.Equal(new object[] { slow, mid, fast }, asc.ToArray());
-			Assert.Equal(new object[] { fast, mid, slow }, desc.ToArray());
+			Assert.Equal(new object[] { fast, mid, slow }, asc.ToArray());
+			Assert.Equal(new object[] { slow, mid, fast }, desc.ToArray());
 			Assert.Equal(new Player[] { slow, mid, fast }, byCompareTo);
 		}
 
@@ -242,6 +281,7 @@ namespace com.elbedex.Eds3.tests
 			room.UpdateLaggedInactivePlayers();
 			Assert.Empty(room.inactivePlayers);
 			Assert.DoesNotContain("p3", owner.GetPlayers().Keys);
+			Assert.DoesNotContain("p3", room.players.Keys);
 			Assert.Equal(4, room.GetSpawnId());
 		}
 

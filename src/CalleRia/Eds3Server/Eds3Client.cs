@@ -611,7 +611,7 @@ namespace com.elbedex.Eds3
                 {
                     return;
                 }                
-                if (startShuttingDown && mode != Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)
+                if (startShuttingDown && mode != Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT && mode != Eds3ClientMode.CLIENT_RECEIVE_REQUESTED_DROP_CLIENT)
                 {
                     forceNextMode = true;
                     nextMode = Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT;
@@ -1471,8 +1471,8 @@ namespace com.elbedex.Eds3
                         {
                             if (commH == null)
                             {
-                                SetMode(Eds3ClientMode.CLIENT_RECEIVE_REQUESTED_OBJ_PUBLISH_L2);
-                                wr(clientId + ": ExitMode: " + "CLIENT_RECEIVE_REQUEST_OBJ_PUBLISH_L2");
+                                SetMode(Eds3ClientMode.CLIENT_SEND_REQUEST_OBJ_PUBLISH_L2);
+                                wr(clientId + ": ExitMode: " + "CLIENT_SEND_REQUEST_OBJ_PUBLISH_L2");
                             }
                             else
                             {
@@ -1749,8 +1749,8 @@ namespace com.elbedex.Eds3
                 ancDataOut = dataOut;
                 ancLen = tlen;
                 ancServerEndPoint = ServerEndPoint;
+                NetworkWriteCallBack();
             }
-            NetworkWriteCallBack();
         }
         public void NetworkWriteCallBack()
         { 

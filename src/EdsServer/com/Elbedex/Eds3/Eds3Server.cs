@@ -313,6 +313,7 @@ namespace com.elbedex.Eds3
                         }
                         line = sr.ReadLine();
                     }
+                    sr.Close();
                 }
                 else
                 {
@@ -354,7 +355,7 @@ namespace com.elbedex.Eds3
         public async Task<bool> GetIsNetworkAvailableAsync() {
             try {
                 Uri url = new Uri(Eds3Server.TEST_URL);
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 
                 string responseString = await client.GetStringAsync(url);
                 if ((responseString != null) && !"".Equals(responseString))
@@ -647,12 +648,12 @@ namespace com.elbedex.Eds3
                     String[] cmdParts = null;
                     if(cmd.IndexOf("-") != -1) {
                         cmdParts = cmd.Split('-');
-                        int roomIdx = int.Parse(cmdParts[1]);
-                        GameRoom r = this.gameRooms[roomIdx];
+                        int roomIdx; if (!int.TryParse(cmdParts[1], out roomIdx)) { roomIdx = -1; }
+                        GameRoom r = ((roomIdx >= 0) && (roomIdx < this.gameRooms.Count)) ? this.gameRooms[roomIdx] : null;
                         Player p = null;
                         int i = 0;
                         if(r != null) {
-                            foreach(String s in r.players.Keys) {
+                            lock (this) foreach(String s in r.players.Keys) {
                                 p = r.players[s];
                                 this.wr("PlayerIdx: " + (i+1)); this.wr(p.ToString());
                                 i++;
@@ -666,11 +667,11 @@ namespace com.elbedex.Eds3
                     String[] cmdParts = null;
                     if(cmd.IndexOf("-") != -1) {
                         cmdParts = cmd.Split('-');
-                        int roomIdx = int.Parse(cmdParts[1]);
-                        GameRoom r = this.gameRooms[roomIdx];
+                        int roomIdx; if (!int.TryParse(cmdParts[1], out roomIdx)) { roomIdx = -1; }
+                        GameRoom r = ((roomIdx >= 0) && (roomIdx < this.gameRooms.Count)) ? this.gameRooms[roomIdx] : null;
                         int i = 0;
                         if(r != null) {
-                            foreach(Player p2 in r.lagPlayers) {
+                            lock (this) foreach(Player p2 in r.lagPlayers) {
                                 this.wr("LagPlayerIdx: " + (i+1)); this.wr(p2.ToString());
                                 i++;
                             }
@@ -723,6 +724,7 @@ namespace com.elbedex.Eds3
             this.CloseAllClients(true);
             try { Thread.Sleep(3000); } catch (Exception) { };
             this.shuttingDown = true;
+            if (this.serverSocket != null) { this.serverSocket.Close(); }
             this.CloseDebugFile();
         }
 
@@ -750,7 +752,8 @@ namespace com.elbedex.Eds3
                     this.ancLen = tlen;
                     this.ancClientEndPoint = clientEndPoint;
                 }
-                ThreadStart start = new ThreadStart(NetworkReadCallBack);
+                byte[] dataCopy = (byte[])dataIn.Clone();
+                ThreadStart start = new ThreadStart(() => this.NetworkReadCallBack(dataCopy, tlen, clientEndPoint));
                 Thread startThread = new Thread(start);
                 startThread.Start();
             }
@@ -781,8 +784,8 @@ namespace com.elbedex.Eds3
                 this.ancDataIn = dataIn;
                 this.ancLen = tlen;
                 this.ancClientEndPoint = clientEndPoint;
+                this.NetworkReadCallBack();
             }
-            this.NetworkReadCallBack();
         }
 
         public void NetworkReadCallBack()
@@ -1017,8 +1020,8 @@ namespace com.elbedex.Eds3
                         int inSpawnId = Converter.toInt(new byte[] { dataIn[13], dataIn[14], dataIn[15], dataIn[16] }, REVERSE_FROM_BYTES);
 
                         int dataLen = Converter.toInt(new byte[] { dataIn[17], dataIn[18], dataIn[19], dataIn[20] }, REVERSE_FROM_BYTES);
-                        byte[] dataArr = new byte[dataLen];
-                        try { Array.Copy(dataIn, 21, dataArr, 0, dataArr.Length); }
+                        byte[] dataArr = null;
+                        try { if ((dataLen < 0) || (dataLen > tlen - 21)) { throw new FormatException("Serialized objects length " + dataLen + " does not fit the received data of " + tlen + " bytes."); } dataArr = new byte[dataLen]; Array.Copy(dataIn, 21, dataArr, 0, dataArr.Length); }
                         catch (Exception ex)
                         {
                             byte id = Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD, REVERSE_TO_BYTES)[3];
@@ -1035,6 +1038,7 @@ namespace com.elbedex.Eds3
                             }
                             byte[] tbas = new byte[] { id, mode };
                             this.NetworkWriteCallBack(tbas, tbas.Length, cep);
+                            return;
                         }
                         try { g = this.players[ip]; } catch (Exception ex) { PrintStackTrace(ex.StackTrace); g = null; }
                         if (g != null)
@@ -1197,8 +1201,8 @@ namespace com.elbedex.Eds3
                         long tpZ = Converter.toLong(new byte[] { dataIn[33], dataIn[34], dataIn[35], dataIn[36], dataIn[37], dataIn[38], dataIn[39], dataIn[40] }, REVERSE_FROM_BYTES);
 
                         int dataLen = Converter.toInt(new byte[] { dataIn[41], dataIn[42], dataIn[43], dataIn[44] }, REVERSE_FROM_BYTES);
-                        byte[] dataArr = new byte[dataLen];
-                        try { Array.Copy(dataIn, 45, dataArr, 0, dataArr.Length); }
+                        byte[] dataArr = null;
+                        try { if ((dataLen < 0) || (dataLen > tlen - 45)) { throw new FormatException("Serialized objects length " + dataLen + " does not fit the received data of " + tlen + " bytes."); } dataArr = new byte[dataLen]; Array.Copy(dataIn, 45, dataArr, 0, dataArr.Length); }
                         catch (Exception ex)
                         {
                             byte id = Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD, REVERSE_TO_BYTES)[3];
@@ -1215,6 +1219,7 @@ namespace com.elbedex.Eds3
                             }
                             byte[] tbas = new byte[] { id, mode };
                             this.NetworkWriteCallBack(tbas, tbas.Length, cep);
+                            return;
                         }
                         try { g = this.players[ip]; } catch (Exception ex) { PrintStackTrace(ex.StackTrace); g = null; }
                         if (g != null)
@@ -1312,6 +1317,7 @@ namespace com.elbedex.Eds3
                                         byte[] objsOutLen = Converter.toByte(objsOut.Length, REVERSE_TO_BYTES);
                                         this.wr("===================tpIpLen: " + tpIpOut.Length + " tobjsLen: " + objsOut.Length + " SpawnId/PlayerId: " + temp.spawnId);
                                         int tlenOut = com.Length + sv.Length + time.Length + spawnIdOut.Length + tpIpOut.Length + objsOutLen.Length + objsOut.Length;
+                                        if (tlenOut >= tbatch.Length) { this.wr(ip + ":" + port + ": Skipping msg to player: " + temp.spawnId + " from " + p.spawnId + " too long for one msg."); continue; }
                                         if ((tbatchOut + tlenOut) >= tbatch.Length) {
                                             this.wr(ip + ":" + port + ": Sending SERVER_SEND_REQUESTED_OBJ_PUBLISH_L2 msg for SpawnId/PlayerId: " + temp.spawnId + " FrameCount: " + currBatchMsgCount + " to " + p.spawnId);
                                             // App specific async responses
@@ -1371,6 +1377,7 @@ namespace com.elbedex.Eds3
                                     this.players.Remove(tempPlayerLast.ip);
                                     if (g.inactivePlayers.Contains(tempPlayerLast)) { g.inactivePlayers.Remove(tempPlayerLast); }
                                     if (g.lagPlayers.Contains(tempPlayerLast)) { g.lagPlayers.Remove(tempPlayerLast); }
+                                    if (!g.freeSpawns.Contains(tempPlayerLast.spawnId)) { g.freeSpawns.Add(tempPlayerLast.spawnId); }
                                 }
                                 this.NetworkWriteCallBack(tbatch, tbatchOut, cep);
                                 tbatch = new byte[Eds3Server.DEFAULT_OUT_BUFFER]; // Limit downstream to target net packet size
@@ -1429,8 +1436,8 @@ namespace com.elbedex.Eds3
                 this.ancDataOut = dataOut;
                 this.ancLen = tlen;
                 this.ancClientEndPoint = clientEndPoint;
+                this.NetworkWriteCallBack();
             }
-            this.NetworkWriteCallBack();
         }
 
         public void NetworkWriteCallBack()
@@ -1453,7 +1460,7 @@ namespace com.elbedex.Eds3
                 this.wr("DataOutLen: " + dataOut.Length + " TLen: " + tlen);
                 this.totalDataOut += tlen;
                 this.totalMsgsOut++;
-                this.serverSocket.SendTo(dataOut, cep);
+                this.serverSocket.SendTo(dataOut, tlen, SocketFlags.None, cep);
             }
             catch (Exception e) { this.wr(e.Message); PrintStackTrace(e.StackTrace); }
         }

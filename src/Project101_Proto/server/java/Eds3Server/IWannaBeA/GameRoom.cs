@@ -111,7 +111,7 @@ namespace com.elbedex.Eds3
         {
             Player tPlayer = null;
             long currentTimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            foreach (string key in players.Keys)
+            foreach (string key in new List<string>(players.Keys))
             {
                 tPlayer = players[key];
 
@@ -139,6 +139,7 @@ namespace com.elbedex.Eds3
                         {
                             eds3server.GetPlayers().Remove(tPlayer.ip);
                         }
+                        players.Remove(tPlayer.ip);
                         inactivePlayers.Remove(tPlayer);
                         if (!freeSpawns.Contains(tPlayer.spawnId))
                         {

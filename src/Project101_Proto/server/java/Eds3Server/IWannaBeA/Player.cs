@@ -162,8 +162,8 @@ namespace com.elbedex.Eds3
     public class PlayerComparator : IComparer
     {
 
-        public const int ASC = 1;
-        public const int DESC = -1;
+        public const int ASC = -1;
+        public const int DESC = 1;
 
         private int order = ASC;
 

@@ -109,7 +109,12 @@ namespace com.elbedex.Eds3
 
 		public static byte[] toByte(float f, bool flag) 
 		{
-			return System.BitConverter.GetBytes(f);
+			byte[] b = System.BitConverter.GetBytes(f);
+			if (flag) 
+			{
+				b = reverse_order(b, 4);
+			}
+			return b;
 		}
 
 		public static byte[] toByte(float f) 
@@ -119,7 +124,12 @@ namespace com.elbedex.Eds3
 
 		public static byte[] toByte(double d, bool flag) 
 		{
-			return System.BitConverter.GetBytes(d);
+			byte[] b = System.BitConverter.GetBytes(d);
+			if (flag) 
+			{
+				b = reverse_order(b, 8);
+			}
+			return b;
 		}
 
 		public static byte[] toByte(double d) 
@@ -248,6 +258,10 @@ namespace com.elbedex.Eds3
 
 		public static float toFloat(byte[] abyte0, bool flag) 
 		{
+			if (flag) 
+			{
+				abyte0 = reverse_order(abyte0, 4);
+			}
 			return (float)System.BitConverter.ToSingle(abyte0, 0);
 		}
 
@@ -258,6 +272,10 @@ namespace com.elbedex.Eds3
 
 		public static double toDouble(byte[] abyte0, bool flag) 
 		{
+			if (flag) 
+			{
+				abyte0 = reverse_order(abyte0, 8);
+			}
 			return System.BitConverter.ToDouble(abyte0, 0);
 		}
 

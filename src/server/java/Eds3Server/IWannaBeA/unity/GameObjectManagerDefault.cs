@@ -390,10 +390,11 @@ namespace com.elbedex.Eds3.unity
 			GameObjectWrapper tmp1 = null;
 			GameObjectWrapper tmp2 = null;
 
+            if (gom.GetNetworkGameObjects().Count != networkGameObjects.Count) { return false; }
             foreach (int key in gom.GetNetworkGameObjects().Keys)
 			{
 				tmp1 = gom.GetNetworkGameObjects()[key];
-                tmp2 = networkGameObjects[key];
+                networkGameObjects.TryGetValue(key, out tmp2);
                 if (!tmp1.Equals(tmp2))
                 {
                     return false;
@@ -407,10 +408,11 @@ namespace com.elbedex.Eds3.unity
 			GameObjectWrapper tmp1 = null;
 			GameObjectWrapper tmp2 = null;
 
+			if (gom.GetGameObjects().Count != gameObjects.Count) { return false; }
 			foreach (int key in gom.GetGameObjects().Keys)
 			{
                 tmp1 = gom.GetGameObjects()[key];
-                tmp2 = gameObjects[key];
+                gameObjects.TryGetValue(key, out tmp2);
                 if (!tmp1.Equals(tmp2))
                 {
                     return false;
