@@ -17,18 +17,18 @@ namespace com.elbedex.Eds3
 			return b;
 		}
 
-		public static string toString(byte[] abyte0) 
+		public static string toString(byte[] bytes) 
 		{
-			return toString(abyte0, false);
+			return toString(bytes, false);
 		}
 
-		public static string toString(byte[] abyte0, bool flag) 
+		public static string toString(byte[] bytes, bool flag) 
 		{
 			if (flag) 
 			{
-				abyte0 = reverse_order(abyte0, abyte0.Length);
+				bytes = reverse_order(bytes, bytes.Length);
 			}
-			return System.Text.Encoding.ASCII.GetString(abyte0);
+			return System.Text.Encoding.ASCII.GetString(bytes);
 		}
 
 		public static byte[] toByte(int i, bool flag) 
@@ -36,7 +36,7 @@ namespace com.elbedex.Eds3
 			byte[] b = new byte[4];
 			for (byte c = 0; !(c > 3); c++) 
 			{
-				b[(int)c] = (byte)(i >> (3 - c) * 8);
+				b[c] = (byte)(i >> (3 - c) * 8);
 			}
 			if (flag) 
 			{
@@ -50,12 +50,12 @@ namespace com.elbedex.Eds3
 			return toByte(i, false);
 		}
 
-		public static byte[] toByte(short word0, bool flag) 
+		public static byte[] toByte(short s, bool flag) 
 		{
 			byte[] b = new byte[2];
 			for (byte c = 0; !(c > 1); c++) 
 			{
-				b[(int)c] = (byte)(word0 >> (1 - c) * 8);
+				b[c] = (byte)(s >> (1 - c) * 8);
 			}
 			if (flag) 
 			{
@@ -64,9 +64,9 @@ namespace com.elbedex.Eds3
 			return b;
 		}
 
-		public static byte[] toByte(short word0) 
+		public static byte[] toByte(short s) 
 		{
-			return toByte(word0, false);
+			return toByte(s, false);
 		}
 
 		public static byte[] toByte(long l, bool flag) 
@@ -74,7 +74,7 @@ namespace com.elbedex.Eds3
 			byte[] b = new byte[8];
 			for (byte c = 0; !(c > 7); c++) 
 			{
-				b[(int)c] = (byte)(int)(l >> (7 - c) * 8);
+				b[c] = (byte)(l >> (7 - c) * 8);
 			}
 			if (flag) 
 			{
@@ -93,7 +93,7 @@ namespace com.elbedex.Eds3
 			byte[] b = new byte[2];
 			for (byte d = 0; !(d > 1); d++) 
 			{
-				b[(int)d] = (byte)(c >> (1 - d) * 8);
+				b[d] = (byte)(c >> (1 - d) * 8);
 			}
 			if (flag) 
 			{
@@ -137,25 +137,25 @@ namespace com.elbedex.Eds3
 			return toByte(d, false);
 		}
 
-		public static int toInt(byte[] abyte0, bool flag) 
+		public static int toInt(byte[] bytes, bool flag) 
 		{
 			int b = 0;
 			if (flag) 
 			{
-				abyte0 = reverse_order(abyte0, 4);
+				bytes = reverse_order(bytes, 4);
 			}
 			for (byte d = 0; !(d > 3); d++) 
 			{
 				int e;
-				if (abyte0[(int)d] < 0) 
+				if (bytes[d] < 0) 
 				{
-					abyte0[(int)d] = (byte)(abyte0[(int)d] & 0x7f);
-					e = abyte0[(int)d];
+					bytes[d] = (byte)(bytes[d] & 0x7f);
+					e = bytes[d];
 					e |= 128;
 				} 
 				else 
 				{
-					e = abyte0[(int)d];
+					e = bytes[d];
 				}
 				b |= e;
 				if (d < 3) 
@@ -166,30 +166,30 @@ namespace com.elbedex.Eds3
 			return b;
 		}
 
-		public static int toInt(byte[] abyte0) 
+		public static int toInt(byte[] bytes) 
 		{
-			return toInt(abyte0, false);
+			return toInt(bytes, false);
 		}
 
-		public static short toShort(byte[] abyte0, bool flag) 
+		public static short toShort(byte[] bytes, bool flag) 
 		{
 			short b = 0;
 			if (flag) 
 			{
-				abyte0 = reverse_order(abyte0, 2);
+				bytes = reverse_order(bytes, 2);
 			}
 			for (byte d = 0; !(d > 1); d++) 
 			{
 				short e;
-				if (abyte0[(int)d] < 0) 
+				if (bytes[d] < 0) 
 				{
-					abyte0[(int)d] = (byte)(abyte0[(int)d] & 0x7f);
-					e = abyte0[(int)d];
+					bytes[d] = (byte)(bytes[d] & 0x7f);
+					e = bytes[d];
 					e |= 128;
 				} 
 				else 
 				{
-					e = abyte0[(int)d];
+					e = bytes[d];
 				}
 				b |= e;
 				if (d < 1) 
@@ -200,30 +200,30 @@ namespace com.elbedex.Eds3
 			return b;
 		}
 
-		public static short toShort(byte[] abyte0) 
+		public static short toShort(byte[] bytes) 
 		{
-			return toShort(abyte0, false);
+			return toShort(bytes, false);
 		}
 
-		public static long toLong(byte[] abyte0, bool flag) 
+		public static long toLong(byte[] bytes, bool flag) 
 		{
 			long b = 0L;
 			if (flag) 
 			{
-				abyte0 = reverse_order(abyte0, 8);
+				bytes = reverse_order(bytes, 8);
 			}
 			for (byte d = 0; !(d > 7); d++) 
 			{
 				long e;
-				if (abyte0[(int)d] < 0) 
+				if (bytes[d] < 0) 
 				{
-					abyte0[(int)d] = (byte)(abyte0[(int)d] & 0x7f);
-					e = abyte0[(int)d];
+					bytes[d] = (byte)(bytes[d] & 0x7f);
+					e = bytes[d];
 					e |= 128L;
 				} 
 				else 
 				{
-					e = abyte0[(int)d];
+					e = bytes[d];
 				}
 				b |= e;
 				if (d < 7) 
@@ -234,62 +234,62 @@ namespace com.elbedex.Eds3
 			return b;
 		}
 
-		public static long toLong(byte[] abyte0) 
+		public static long toLong(byte[] bytes) 
 		{
-			return toLong(abyte0, false);
+			return toLong(bytes, false);
 		}
 
-		public static char toChar(byte[] abyte0, bool flag) 
+		public static char toChar(byte[] bytes, bool flag) 
 		{
 			char b = (char)0;
 			if (flag) 
 			{
-				abyte0 = reverse_order(abyte0, 2);
+				bytes = reverse_order(bytes, 2);
 			}
-			b = (char)((b | (abyte0[0])) << 8);
-			b = (char)(b | (abyte0[1]));
+			b = (char)((b | (bytes[0])) << 8);
+			b = (char)(b | (bytes[1]));
 			return b;
 		}
 
-		public static char toChar(byte[] abyte0) 
+		public static char toChar(byte[] bytes) 
 		{
-			return toChar(abyte0, false);
+			return toChar(bytes, false);
 		}
 
-		public static float toFloat(byte[] abyte0, bool flag) 
-		{
-			if (flag) 
-			{
-				abyte0 = reverse_order(abyte0, 4);
-			}
-			return (float)System.BitConverter.ToSingle(abyte0, 0);
-		}
-
-		public static float toFloat(byte[] abyte0) 
-		{
-			return toFloat(abyte0, false);
-		}
-
-		public static double toDouble(byte[] abyte0, bool flag) 
+		public static float toFloat(byte[] bytes, bool flag) 
 		{
 			if (flag) 
 			{
-				abyte0 = reverse_order(abyte0, 8);
+				bytes = reverse_order(bytes, 4);
 			}
-			return System.BitConverter.ToDouble(abyte0, 0);
+			return System.BitConverter.ToSingle(bytes, 0);
 		}
 
-		public static double toDouble(byte[] abyte0) 
+		public static float toFloat(byte[] bytes) 
 		{
-			return toDouble(abyte0, false);
+			return toFloat(bytes, false);
 		}
 
-		private static byte[] reverse_order(byte[] abyte0, int i) 
+		public static double toDouble(byte[] bytes, bool flag) 
+		{
+			if (flag) 
+			{
+				bytes = reverse_order(bytes, 8);
+			}
+			return System.BitConverter.ToDouble(bytes, 0);
+		}
+
+		public static double toDouble(byte[] bytes) 
+		{
+			return toDouble(bytes, false);
+		}
+
+		private static byte[] reverse_order(byte[] bytes, int i) 
 		{
 			byte[] b = new byte[i];
 			for (int c = 0; !(c > i - 1); c++) 
 			{
-				b[(int)c] = abyte0[i - 1 - c];
+				b[c] = bytes[i - 1 - c];
 			}
 			return b;
 		}
