@@ -631,7 +631,7 @@ namespace com.elbedex.Eds3
                     wr(clientId + ": " + ipIam + ":" + port + ": EnterMode: " + "CLIENT_SEND_REQUEST_DUNGEN_SEED");
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_DUNGEN_SEED msg.");
-                    byte[] cmd1 = new byte[] { Converter.toByte(0, REVERSE_TO_BYTES)[3] };
+                    byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_DUNGEN_SEED, REVERSE_TO_BYTES)[3] };
                     byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), REVERSE_TO_BYTES);
 
@@ -663,9 +663,9 @@ namespace com.elbedex.Eds3
 
 
                     byte[] data1 = dataIn;
-                    int cmdId1 = 1;
+                    int cmdId1 = (int)Eds3Server.Eds3ServerMode.SERVER_SEND_REQUESTED_DUNGEN_SEED;
                     int idx1 = data1[0];
-                    if (idx1 == 6)
+                    if (idx1 == (int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)
                     {
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_SET_MODE_CMD");
                         int cmdIdx1 = data1[1];
@@ -759,7 +759,7 @@ namespace com.elbedex.Eds3
                     wr(clientId + ": " + ipIam + ":" + port + ": EnterMode: " + "CLIENT_SEND_REQUEST_SPAWN_ID");
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_SPAWN_ID msg.");
-                    byte[] cmd1 = new byte[] { Converter.toByte(2, REVERSE_TO_BYTES)[3] };
+                    byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_SPAWN_ID, REVERSE_TO_BYTES)[3] };
                     byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), REVERSE_TO_BYTES);
 
@@ -790,9 +790,9 @@ namespace com.elbedex.Eds3
                     totalMsgsIn++;
 
                     byte[] data1 = dataIn;
-                    int cmdId1 = 3;
+                    int cmdId1 = (int)Eds3Server.Eds3ServerMode.SERVER_SEND_REQUESTED_SPAWN_ID;
                     int idx1 = data1[0];
-                    if (idx1 == 6)
+                    if (idx1 == (int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)
                     {
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_SET_MODE_CMD");
                         int cmdIdx1 = data1[1];
@@ -922,7 +922,7 @@ namespace com.elbedex.Eds3
                     wr(clientId + ": " + ipIam + ":" + port + ": EnterMode: " + "CLIENT_SEND_REQUEST_DROP_CLIENT");
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_SPAWN_ID msg.");
-                    byte[] cmd1 = new byte[] { Converter.toByte(7, REVERSE_TO_BYTES)[3] };
+                    byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_DROP_CLIENT, REVERSE_TO_BYTES)[3] };
                     byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - syncFinalDiff, REVERSE_TO_BYTES);
 
@@ -962,9 +962,9 @@ namespace com.elbedex.Eds3
                     totalMsgsIn++;
 
                     byte[] data1 = dataIn;
-                    int cmdId1 = 8;
+                    int cmdId1 = (int)Eds3Server.Eds3ServerMode.SERVER_SEND_REQUESTED_DROP_CLIENT;
                     int idx1 = data1[0];
-                    if (idx1 == 6)
+                    if (idx1 == (int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)
                     {
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_SET_MODE_CMD");
                         int cmdIdx1 = data1[1];
@@ -1039,7 +1039,7 @@ namespace com.elbedex.Eds3
                     wr(clientId + ": " + ipIam + ":" + port + ": EnterMode: " + "CLIENT_SEND_REQUEST_OBJ_PUBLISH_L1");
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_OBJ_PUBLISH_L1 msg.");
-                    byte[] cmd1 = new byte[] { Converter.toByte(4, REVERSE_TO_BYTES)[3] };
+                    byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_OBJ_PUBLISH_L1, REVERSE_TO_BYTES)[3] };
                     byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - syncFinalDiff, REVERSE_TO_BYTES);
                     byte[] spawnIdA = Converter.toByte(spawnId, REVERSE_TO_BYTES);
@@ -1110,9 +1110,9 @@ namespace com.elbedex.Eds3
                     totalMsgsIn++;
 
                     byte[] data1 = dataIn;
-                    int cmdId1 = 5;
+                    int cmdId1 = (int)Eds3Server.Eds3ServerMode.SERVER_SEND_REQUESTED_OBJ_PUBLISH_L1;
                     int idx1 = data1[0];
-                    if (idx1 == 6)
+                    if (idx1 == (int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)
                     {
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_SET_MODE_CMD");
                         int cmdIdx1 = data1[1];
@@ -1228,7 +1228,7 @@ namespace com.elbedex.Eds3
                     wr(clientId + ": " + ipIam + ":" + port + ": EnterMode: " + "CLIENT_SEND_REQUEST_OBJ_PUBLISH_L2");
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_OBJ_PUBLISH_L2 msg.");
-                    byte[] cmd1 = new byte[] { Converter.toByte(9, REVERSE_TO_BYTES)[3] };
+                    byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_OBJ_PUBLISH_L2, REVERSE_TO_BYTES)[3] };
                     byte[] clientVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - syncFinalDiff, REVERSE_TO_BYTES);
                     byte[] spawnIdA = Converter.toByte(spawnId, REVERSE_TO_BYTES);
@@ -1323,10 +1323,10 @@ namespace com.elbedex.Eds3
                     totalMsgsIn++;
 
                     byte[] data1 = dataIn;
-                    int cmdId1 = 10;
+                    int cmdId1 = (int)Eds3Server.Eds3ServerMode.SERVER_SEND_REQUESTED_OBJ_PUBLISH_L2;
                     int idx1 = data1[0];
 
-                    if(idx1 == 6)
+                    if(idx1 == (int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)
                     {
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_SET_MODE_CMD");
                         int cmdIdx1 = data1[1];

@@ -246,7 +246,7 @@ namespace com.elbedex.Eds3
                                 try { tempInt = int.Parse(val); parsed = true; } catch (Exception) { }
                                 if (parsed)
                                 {
-                                    if ((tempInt >= 0) && (tempInt <= 65534)) { this.port = tempInt; Console.Out.WriteLine("Found port: " + this.port); }
+                                    if ((tempInt >= Eds3Server.MIN_PORT) && (tempInt <= Eds3Server.MAX_PORT)) { this.port = tempInt; Console.Out.WriteLine("Found port: " + this.port); }
                                     else { this.port = Eds3Server.DEFAULT_PORT; Console.Out.WriteLine("Port outside bounds, using default timeout: " + this.port); }
                                 }
                                 else { this.port = Eds3Server.DEFAULT_PORT; Console.Out.WriteLine("Could not parse port, using default port: " + this.port); }
@@ -270,7 +270,7 @@ namespace com.elbedex.Eds3
                                 try { tempInt = int.Parse(val); parsed = true; } catch (Exception) { }
                                 if (parsed)
                                 {
-                                    if ((tempInt >= 0) && (tempInt <= 65534)) { this.timeout = tempInt; Console.Out.WriteLine("Found timeout: " + this.timeout); }
+                                    if ((tempInt >= Eds3Server.MIN_TIMEOUT) && (tempInt <= Eds3Server.MAX_TIMEOUT)) { this.timeout = tempInt; Console.Out.WriteLine("Found timeout: " + this.timeout); }
                                     else { this.timeout = Eds3Server.DEFAULT_TIMEOUT; Console.Out.WriteLine("Timeout outside bounds, using default timeout: " + this.timeout); }
                                 }
                                 else { this.timeout = Eds3Server.DEFAULT_TIMEOUT; Console.Out.WriteLine("Could not parse timeout, using default timeout: " + this.timeout); }
@@ -854,12 +854,12 @@ namespace com.elbedex.Eds3
                                 // Player Management End
                             } else {
                                 p = null;
-                                dungenseed = int.MaxValue;
+                                dungenseed = Eds3Server.DUN_GEN_SEED_ERROR;
                                 this.wr(ip + ":" + port + ": Message chain dying...");
                             }
                         } else {
                             p = null;
-                            dungenseed = int.MaxValue;
+                            dungenseed = Eds3Server.DUN_GEN_SEED_ERROR;
                             this.wr(ip + ":" + port + ": Message chain dying...");
                         }
                         this.wr(ip + ":" + port + ": ServerVersion: " + this.version);
@@ -914,12 +914,12 @@ namespace com.elbedex.Eds3
                                 // Player Management End
                             } else {
                                 p = null;
-                                sid = int.MaxValue;
+                                sid = Eds3Server.SPAWN_ID_ERROR;
                                 this.wr(ip + ":" + port + ": Message chain dying...");
                             }
                         } else {
                             p = null;
-                            sid = int.MaxValue;
+                            sid = Eds3Server.SPAWN_ID_ERROR;
                             this.wr(ip + ":" + port + ": Message chain dying...");
                         }
                         this.wr(ip + ":" + port + ": ServerVersion: " + this.version);
@@ -1029,12 +1029,12 @@ namespace com.elbedex.Eds3
                             if (this.closeAllClients)
                             {
                                 this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
-                                mode = Converter.toByte(11)[3];
+                                mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                             }
                             else
                             {
                                 this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to WAITING");
-                                mode = Converter.toByte(5)[3];
+                                mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.WAITING)[3];
                             }
                             byte[] tbas = new byte[] { id, mode };
                             this.NetworkWriteCallBack(tbas, tbas.Length, cep);
@@ -1077,7 +1077,7 @@ namespace com.elbedex.Eds3
                                 g.inactivePlayers.RemoveAt(0);
                                 GameObjectWrapperDefault gow = new GameObjectWrapperDefault();
                                 gow.SetPlayerId(gpi.spawnId);
-                                gow.SetMode(21);
+                                gow.SetMode(GameObjectWrapperDefault.Mode2Int(GameObjectWrapperDefault.GameObjectWrapperMode.DESTROY_INACTIVE_PLAYER_CHAR));
                                 gow.SetId(gpi.id);
                                 byte[] serObjs = gow.Serialize();
                                 byte[] newObjsOut = null;
@@ -1155,19 +1155,19 @@ namespace com.elbedex.Eds3
                                 if (this.closeAllClients)
                                 {
                                     this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
-                                    mode = Converter.toByte(11)[3];
+                                    mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                                 }
                                 else
                                 {
                                     this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to WAITING");
-                                    mode = Converter.toByte(5)[3];
+                                    mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.WAITING)[3];
                                 }
                                 byte[] tbas = new byte[] { id, mode };
                                 this.NetworkWriteCallBack(tbas, tbas.Length, cep);
                             } else {
                                 if(this.closeAllClients) {
                                     byte id = Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)[3];
-                                    byte mode = Converter.toByte(11)[3];
+                                    byte mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                                     byte[] tbas = new byte[] { id, mode };
                                     this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
                                     this.NetworkWriteCallBack(tbas, tbas.Length, cep);
@@ -1178,7 +1178,7 @@ namespace com.elbedex.Eds3
                             // byte[] value = Converter.toByte(ValueType) => Packing
                             // byte value = bytes[index] <= Unpacking
                             byte id = Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)[3];
-                            byte mode = Converter.toByte(11)[3];
+                            byte mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                             byte[] tbas = new byte[] { id, mode };
                             this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
                             this.NetworkWriteCallBack(tbas, tbas.Length, cep);
@@ -1210,12 +1210,12 @@ namespace com.elbedex.Eds3
                             if (this.closeAllClients)
                             {
                                 this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
-                                mode = Converter.toByte(11)[3];
+                                mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                             }
                             else
                             {
                                 this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to WAITING");
-                                mode = Converter.toByte(5)[3];
+                                mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.WAITING)[3];
                             }
                             byte[] tbas = new byte[] { id, mode };
                             this.NetworkWriteCallBack(tbas, tbas.Length, cep);
@@ -1257,7 +1257,7 @@ namespace com.elbedex.Eds3
                                 Player gpi = g.inactivePlayers[0];
                                 GameObjectWrapperDefault gow = new GameObjectWrapperDefault();
                                 gow.SetPlayerId(gpi.spawnId);
-                                gow.SetMode(21);
+                                gow.SetMode(GameObjectWrapperDefault.Mode2Int(GameObjectWrapperDefault.GameObjectWrapperMode.DESTROY_INACTIVE_PLAYER_CHAR));
                                 gow.SetId(gpi.id);
                                 byte[] serObjs = gow.Serialize();
                                 byte[] newObjsOut = null;
@@ -1392,19 +1392,19 @@ namespace com.elbedex.Eds3
                                 if (this.closeAllClients)
                                 {
                                     this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
-                                    mode = Converter.toByte(11)[3];
+                                    mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                                 }
                                 else
                                 {
                                     this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to WAITING");
-                                    mode = Converter.toByte(5)[3];
+                                    mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.WAITING)[3];
                                 }
                                 byte[] tbas = new byte[] { id, mode };
                                 this.NetworkWriteCallBack(tbas, tbas.Length, cep);
                             } else {
                                 if(this.closeAllClients) {
                                     byte id = Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)[3];
-                                    byte mode = Converter.toByte(11)[3];
+                                    byte mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                                     byte[] tbas = new byte[] { id, mode };
                                     this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
                                     this.NetworkWriteCallBack(tbas, tbas.Length, cep);
@@ -1415,7 +1415,7 @@ namespace com.elbedex.Eds3
                             // byte[] value = Converter.toByte(ValueType) => Packing
                             // byte value = bytes[index] <= Unpacking
                             byte id = Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_SEND_SET_MODE_CMD)[3];
-                            byte mode = Converter.toByte(11)[3];
+                            byte mode = Converter.toByte((int)Eds3Client.Eds3ClientMode.CLIENT_SEND_REQUEST_DROP_CLIENT)[3];
                             byte[] tbas = new byte[] { id, mode };
                             this.wr(ip + ":" + port + ": Sending SERVER_SEND_SET_MODE_CMD msg to CLIENT_SEND_REQUEST_DROP_CLIENT");
                             this.NetworkWriteCallBack(tbas, tbas.Length, cep);
