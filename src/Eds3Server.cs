@@ -342,7 +342,7 @@ namespace com.elbedex.Eds3
             Console.Out.WriteLine("Found connection_timeout_ms: " + this.timeout + " ms");
             Console.Out.WriteLine("Found in_buffer_size: " + this.inBufferSize + " bytes");
             Console.Out.WriteLine("Found out_buffer_size: " + this.outBufferSize + " bytes");
-            Task<bool> tb = this.GetIsNetworkAvailableAsync(); bool b = await tb;
+            bool b = await this.GetIsNetworkAvailableAsync();
             if (b) {
                 GetLocalIPAddress();
                 return true;
@@ -694,7 +694,7 @@ namespace com.elbedex.Eds3
             {
                 this.wr("StartListening on: " + this.localIpAddress + ":" + this.port);
                 this.endPoint = new IPEndPoint(IPAddress.Parse(this.localIpAddress), this.port);
-                this.serverEndPoint = (EndPoint)this.endPoint;
+                this.serverEndPoint = this.endPoint;
                 this.serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
                 this.serverSocket.SendTimeout = this.timeout;
                 this.serverSocket.ReceiveTimeout = this.timeout;
@@ -703,7 +703,7 @@ namespace com.elbedex.Eds3
                 byte[] dataIn = new byte[this.inBufferSize];
                 int tlen = -1;
                 IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint clientEndPointBase = (EndPoint)clientEndPoint;
+                EndPoint clientEndPointBase = clientEndPoint;
                 while (!this.shuttingDown)
                 {
                     try
@@ -1294,7 +1294,7 @@ namespace com.elbedex.Eds3
                                 if ((temp != null) && (temp.spawnId != p.spawnId) && (temp.objPublish != null))
                                 {
                                     tempPlayerLast = temp;
-                                    if (Eds3Server.OBJ_PUBLISH_L2_DIST_LIMIT_ON && Utils.SqrDist((double)tpX, (double)tpY, (double)tpZ, temp) > Eds3Server.OBJ_PUBLISH_L2_DIST_MAX_SQR)
+                                    if (Eds3Server.OBJ_PUBLISH_L2_DIST_LIMIT_ON && Utils.SqrDist(tpX, tpY, tpZ, temp) > Eds3Server.OBJ_PUBLISH_L2_DIST_MAX_SQR)
                                     {
                                         this.wr(ip + ":" + port + ": Skipping msg to source player: " + temp.spawnId + " from " + p.spawnId + " too distant.");
                                     }

@@ -145,7 +145,7 @@ namespace com.elbedex.Eds3
         public int CompareTo(Player p)
         {
             Player p1 = this;
-            Player p2 = (Player)p;
+            Player p2 = p;
             int ret = 0;
             if (p1.msgAvgTimeMs < p2.msgAvgTimeMs)
             {

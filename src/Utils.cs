@@ -42,7 +42,7 @@ namespace com.elbedex.Eds3
             double xD = p1.GetX() - p2.x;
             double yD = p1.GetY() - p2.y;
             double zD = p1.GetZ() - p2.z;
-            return (double)(xD * xD + yD * yD + zD * zD);
+            return xD * xD + yD * yD + zD * zD;
         }
 
         public static double SqrDist(double x, double y, double z, Player p2)
@@ -50,7 +50,7 @@ namespace com.elbedex.Eds3
             double xD = x - p2.x;
             double yD = y - p2.y;
             double zD = z - p2.z;
-            return (double)(xD * xD + yD * yD + zD * zD);
+            return xD * xD + yD * yD + zD * zD;
         }
 
         public static double Dist(GameObjectWrapper p1, Player p2)
@@ -58,7 +58,7 @@ namespace com.elbedex.Eds3
             double xD = p1.GetX() - p2.x;
             double yD = p1.GetY() - p2.y;
             double zD = p1.GetZ() - p2.z;
-            return System.Math.Sqrt((double)(xD * xD + yD * yD + zD * zD));
+            return System.Math.Sqrt(xD * xD + yD * yD + zD * zD);
         }
 
         public static double Dist(double x, double y, double z, Player p2)
@@ -66,7 +66,7 @@ namespace com.elbedex.Eds3
             double xD = x - p2.x;
             double yD = y - p2.y;
             double zD = z - p2.z;
-            return System.Math.Sqrt((double)(xD * xD + yD * yD + zD * zD));
+            return System.Math.Sqrt(xD * xD + yD * yD + zD * zD);
         }
 
         public static byte[] PeelByteArray(byte[] b, int start, int len)

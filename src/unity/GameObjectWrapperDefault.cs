@@ -33,25 +33,25 @@ namespace com.elbedex.Eds3.unity
 
 		private int typeId;
 
-		private float x = (float)0.0;
+		private float x = 0.0F;
 
-		private float y = (float)0.0;
+		private float y = 0.0F;
 
-		private float z = (float)0.0;
+		private float z = 0.0F;
 
-		private float rotX = (float)0.0;
+		private float rotX = 0.0F;
 
-		private float rotY = (float)0.0;
+		private float rotY = 0.0F;
 
-		private float rotZ = (float)0.0;
+		private float rotZ = 0.0F;
 
-		private float rotW = (float)0.0;
+		private float rotW = 0.0F;
 
-		private float velX = (float)0.0;
+		private float velX = 0.0F;
 
-		private float velY = (float)0.0;
+		private float velY = 0.0F;
 
-		private float velZ = (float)0.0;
+		private float velZ = 0.0F;
 
 		private GameObjectWrapperMode mode = GameObjectWrapperMode.NONE;
 		
@@ -61,7 +61,7 @@ namespace com.elbedex.Eds3.unity
 		
 		public GameObjectWrapperDefault()
 		{
-			id = (int)this.GetHashCode();
+			id = this.GetHashCode();
 			playerId = -1;
 			isNetworkObject = false;
 			isPlayerCharacter = false;
@@ -73,7 +73,7 @@ namespace com.elbedex.Eds3.unity
 		{
 			isNetworkObject = isNetObj;
 			isPlayerCharacter = false;
-			id = (int)this.GetHashCode();
+			id = this.GetHashCode();
 			playerId = -1;
 			mode = GameObjectWrapperMode.NONE;
 			PopulateAttrs();
@@ -83,7 +83,7 @@ namespace com.elbedex.Eds3.unity
 		{
 			isNetworkObject = isNetObj;
 			isPlayerCharacter = false;
-			id = (int)this.GetHashCode();
+			id = this.GetHashCode();
 			playerId = pId;
 			mode = GameObjectWrapperMode.NONE;
 			PopulateAttrs();
@@ -93,7 +93,7 @@ namespace com.elbedex.Eds3.unity
 		{
 			isNetworkObject = isNetObj;
 			isPlayerCharacter = isPcObj;
-			id = (int)this.GetHashCode();
+			id = this.GetHashCode();
 			playerId = pId;
 			mode = GameObjectWrapperMode.NONE;
 			PopulateAttrs();
@@ -157,7 +157,7 @@ namespace com.elbedex.Eds3.unity
 		    this.isNetworkObject = isNo;
 		}
 		public virtual int GetMode() {
-		    return (int)Mode2Int(this.mode);
+		    return Mode2Int(this.mode);
 		}
 		public virtual void SetMode(int m) {
 		    this.mode = Int2Mode(m);
