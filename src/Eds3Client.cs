@@ -632,11 +632,11 @@ namespace com.elbedex.Eds3
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_DUNGEN_SEED msg.");
                     byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_DUNGEN_SEED, REVERSE_TO_BYTES)[3] };
-                    byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
+                    byte[] clientVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), REVERSE_TO_BYTES);
 
                     int dataLen1 = cmd1.Length +
-                                    serverSeedResponseVersion1.Length +
+                                    clientVersion1.Length +
                                     sendTime1.Length;
 
 
@@ -644,8 +644,8 @@ namespace com.elbedex.Eds3
 
                     byte[] dataOut1 = new byte[dataLen1];
                     Array.Copy(cmd1, 0, dataOut1, 0, cmd1.Length);
-                    Array.Copy(serverSeedResponseVersion1, 0, dataOut1, cmd1.Length, serverSeedResponseVersion1.Length);
-                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length, sendTime1.Length);
+                    Array.Copy(clientVersion1, 0, dataOut1, cmd1.Length, clientVersion1.Length);
+                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + clientVersion1.Length, sendTime1.Length);
                     NetworkWriteCallBack(dataOut1, dataOut1.Length, currentServerEndPoint);
 
                     prevMode = mode;
@@ -760,11 +760,11 @@ namespace com.elbedex.Eds3
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_SPAWN_ID msg.");
                     byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_SPAWN_ID, REVERSE_TO_BYTES)[3] };
-                    byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
+                    byte[] clientVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), REVERSE_TO_BYTES);
 
                     int dataLen1 = cmd1.Length +
-                                    serverSeedResponseVersion1.Length +
+                                    clientVersion1.Length +
                                     sendTime1.Length;
 
 
@@ -772,8 +772,8 @@ namespace com.elbedex.Eds3
 
                     byte[] dataOut1 = new byte[dataLen1];
                     Array.Copy(cmd1, 0, dataOut1, 0, cmd1.Length);
-                    Array.Copy(serverSeedResponseVersion1, 0, dataOut1, cmd1.Length, serverSeedResponseVersion1.Length);
-                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length, sendTime1.Length);
+                    Array.Copy(clientVersion1, 0, dataOut1, cmd1.Length, clientVersion1.Length);
+                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + clientVersion1.Length, sendTime1.Length);
                     NetworkWriteCallBack(dataOut1, dataOut1.Length, currentServerEndPoint);
 
                     prevMode = mode;
@@ -814,12 +814,12 @@ namespace com.elbedex.Eds3
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_REQUESTED_SPAWN_ID msg.");
 
                         String serverSeedResponseVersion1 = Converter.toString(new byte[] { data1[1], data1[2], data1[3], data1[4] }, REVERSE_FROM_BYTES);
-                        int serverSeedResponse1 = Converter.toInt(new byte[] { data1[5], data1[6], data1[7], data1[8] }, REVERSE_FROM_BYTES);
+                        int serverSpawnIdResponse1 = Converter.toInt(new byte[] { data1[5], data1[6], data1[7], data1[8] }, REVERSE_FROM_BYTES);
                         long responseTime1 = Converter.toLong(new byte[] { data1[9], data1[10], data1[11], data1[12], data1[13], data1[14], data1[15], data1[16] }, REVERSE_FROM_BYTES);
                         long receiveTime1 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
                         serverVersion = serverSeedResponseVersion1;
-                        spawnId = serverSeedResponse1;
+                        spawnId = serverSpawnIdResponse1;
 
                         if (MOCK_MODE_ON)
                         {
@@ -861,7 +861,7 @@ namespace com.elbedex.Eds3
 
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "ServerVersion: " + serverSeedResponseVersion1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "ClientVersion: " + version);
-                        wr(clientId + ": " + ipIam + ":" + port + ": " + "SpawnId/PlayerId: " + serverSeedResponse1);
+                        wr(clientId + ": " + ipIam + ":" + port + ": " + "SpawnId/PlayerId: " + serverSpawnIdResponse1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "SentOn: " + responseTime1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "ReceivedOn: " + receiveTime1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Sync1Diff: " + sync1Diff);
@@ -923,18 +923,18 @@ namespace com.elbedex.Eds3
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_SPAWN_ID msg.");
                     byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_DROP_CLIENT, REVERSE_TO_BYTES)[3] };
-                    byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
+                    byte[] clientVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - syncFinalDiff, REVERSE_TO_BYTES);
 
                     int dataLen1 = cmd1.Length +
-                                    serverSeedResponseVersion1.Length +
+                                    clientVersion1.Length +
                                     sendTime1.Length;
 
 
                     byte[] dataOut1 = new byte[dataLen1];
                     Array.Copy(cmd1, 0, dataOut1, 0, cmd1.Length);
-                    Array.Copy(serverSeedResponseVersion1, 0, dataOut1, cmd1.Length, serverSeedResponseVersion1.Length);
-                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length, sendTime1.Length);
+                    Array.Copy(clientVersion1, 0, dataOut1, cmd1.Length, clientVersion1.Length);
+                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + clientVersion1.Length, sendTime1.Length);
                     NetworkWriteCallBack(dataOut1, dataOut1.Length, currentServerEndPoint);
 
                     prevMode = mode;
@@ -986,7 +986,7 @@ namespace com.elbedex.Eds3
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "Receiving SERVER_SEND_REQUESTED_DROP_CLIENT msg.");
 
                         String serverSeedResponseVersion1 = Converter.toString(new byte[] { data1[1], data1[2], data1[3], data1[4] }, REVERSE_FROM_BYTES);
-                        int serverSeedResponse1 = Converter.toInt(new byte[] { data1[5], data1[6], data1[7], data1[8] }, REVERSE_FROM_BYTES);
+                        int serverResultIdResponse1 = Converter.toInt(new byte[] { data1[5], data1[6], data1[7], data1[8] }, REVERSE_FROM_BYTES);
                         long responseTime1 = Converter.toLong(new byte[] { data1[9], data1[10], data1[11], data1[12], data1[13], data1[14], data1[15], data1[16] }, REVERSE_FROM_BYTES);
                         long receiveTime1 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -995,7 +995,7 @@ namespace com.elbedex.Eds3
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "ServerVersion: " + serverSeedResponseVersion1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "ClientVersion: " + version);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "SpawnId/PlayerId: " + spawnId);
-                        wr(clientId + ": " + ipIam + ":" + port + ": " + "ResultId: " + serverSeedResponse1);
+                        wr(clientId + ": " + ipIam + ":" + port + ": " + "ResultId: " + serverResultIdResponse1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "SentOn: " + responseTime1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "ReceivedOn: " + receiveTime1);
                         wr(clientId + ": " + ipIam + ":" + port + ": " + "SyncFinalDiff: " + syncFinalDiff);
@@ -1040,7 +1040,7 @@ namespace com.elbedex.Eds3
 
                     wr(clientId + ": " + ipIam + ":" + port + ": " + "Sending SERVER_RECEIVE_REQUEST_OBJ_PUBLISH_L1 msg.");
                     byte[] cmd1 = new byte[] { Converter.toByte((int)Eds3Server.Eds3ServerMode.SERVER_RECEIVE_REQUEST_OBJ_PUBLISH_L1, REVERSE_TO_BYTES)[3] };
-                    byte[] serverSeedResponseVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
+                    byte[] clientVersion1 = Converter.toByte(version, REVERSE_TO_BYTES);
                     byte[] sendTime1 = Converter.toByte(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - syncFinalDiff, REVERSE_TO_BYTES);
                     byte[] spawnIdA = Converter.toByte(spawnId, REVERSE_TO_BYTES);
                     
@@ -1063,7 +1063,7 @@ namespace com.elbedex.Eds3
                     wr(clientId + ": " + ipIam + ":" + port + ": Found objsLen: " + objs.Length);
 
                     int dataLen1 = cmd1.Length +
-                                    serverSeedResponseVersion1.Length +
+                                    clientVersion1.Length +
                                     sendTime1.Length +
                                     spawnIdA.Length +
                                     lens.Length +
@@ -1079,7 +1079,7 @@ namespace com.elbedex.Eds3
                         objs = keptObjs;
                         lens = Converter.toByte(objs.Length, REVERSE_TO_BYTES);
                         dataLen1 = cmd1.Length +
-                                    serverSeedResponseVersion1.Length +
+                                    clientVersion1.Length +
                                     sendTime1.Length +
                                     spawnIdA.Length +
                                     lens.Length +
@@ -1088,11 +1088,11 @@ namespace com.elbedex.Eds3
 
                     byte[] dataOut1 = new byte[dataLen1];
                     Array.Copy(cmd1, 0, dataOut1, 0, cmd1.Length);
-                    Array.Copy(serverSeedResponseVersion1, 0, dataOut1, cmd1.Length, serverSeedResponseVersion1.Length);
-                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length, sendTime1.Length);
-                    Array.Copy(spawnIdA, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length + sendTime1.Length, spawnIdA.Length);
-                    Array.Copy(lens, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length + sendTime1.Length + spawnIdA.Length, lens.Length);
-                    Array.Copy(objs, 0, dataOut1, cmd1.Length + serverSeedResponseVersion1.Length + sendTime1.Length + spawnIdA.Length + lens.Length, objs.Length);
+                    Array.Copy(clientVersion1, 0, dataOut1, cmd1.Length, clientVersion1.Length);
+                    Array.Copy(sendTime1, 0, dataOut1, cmd1.Length + clientVersion1.Length, sendTime1.Length);
+                    Array.Copy(spawnIdA, 0, dataOut1, cmd1.Length + clientVersion1.Length + sendTime1.Length, spawnIdA.Length);
+                    Array.Copy(lens, 0, dataOut1, cmd1.Length + clientVersion1.Length + sendTime1.Length + spawnIdA.Length, lens.Length);
+                    Array.Copy(objs, 0, dataOut1, cmd1.Length + clientVersion1.Length + sendTime1.Length + spawnIdA.Length + lens.Length, objs.Length);
 
                     NetworkWriteCallBack(dataOut1, dataOut1.Length, currentServerEndPoint);
 
@@ -1347,7 +1347,7 @@ namespace com.elbedex.Eds3
                     String serverSeedResponseVersion1 = "";
                     long responseTime1 = 0;
                     long receiveTime1 = 0;
-                    int serverSeedResponse1 = 0;
+                    int inSpawnId = 0;
                     byte[] ipSer = null;
                     String ipSerAsStr = "";
                     int serializedObjsLen = 0;
@@ -1379,7 +1379,7 @@ namespace com.elbedex.Eds3
                             receiveTime1 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
                             ///////////////////////////// Get Data
-                            serverSeedResponse1 = Converter.toInt(new byte[] { data1[ptr], data1[ptr + 1], data1[ptr + 2], data1[ptr + 3] }, REVERSE_FROM_BYTES);
+                            inSpawnId = Converter.toInt(new byte[] { data1[ptr], data1[ptr + 1], data1[ptr + 2], data1[ptr + 3] }, REVERSE_FROM_BYTES);
                             ///////////////////////////// Inc Offset
                             ptr += 4;
 
@@ -1415,7 +1415,7 @@ namespace com.elbedex.Eds3
                             wr(clientId + ": " + "SpawnId/PlayerId: " + spawnId);
                             wr(clientId + ": " + "SentOn: " + responseTime1);
                             wr(clientId + ": " + "ReceivedOn: " + receiveTime1);
-                            wr(clientId + ": " + "In SpawnId/PlayerId: " + serverSeedResponse1);
+                            wr(clientId + ": " + "In SpawnId/PlayerId: " + inSpawnId);
                             wr(clientId + ": " + "In IP Address: " + ipSerAsStr);
                             wr(clientId + ": " + "Serialized Objects Length: " + serializedObjsLen);
                             wr(clientId + ": " + "Frame: " + frameNum);
@@ -1446,7 +1446,7 @@ namespace com.elbedex.Eds3
                                 }
                                 if (commH != null)
                                 {
-                                    commH.HandleDeserializeGameObjectWrapper(serializedObjsLen, serverSeedResponse1, data1, (gomStart - gowStatic.GetTotalLength()), gomLen, this, gow);
+                                    commH.HandleDeserializeGameObjectWrapper(serializedObjsLen, inSpawnId, data1, (gomStart - gowStatic.GetTotalLength()), gomLen, this, gow);
                                 }
                             }
                             wr(clientId + ": Deserialized " + gomLen + " game objects.");
