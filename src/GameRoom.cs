@@ -47,7 +47,7 @@ namespace com.elbedex.Eds3
         public List<Player> inactivePlayers = null;
 
         public double msgAvgTimeMs = 0; //Stats
-        public int msgTotalCnt = 0; // Total piles handled
+        public int msgTotalCnt = 0; // Total messages handled
         public long msgTotalXportTimeMs = 0; // Total transport time
 
         public List<int> freeSpawns = null;
@@ -86,17 +86,17 @@ namespace com.elbedex.Eds3
         {
             int msgCnt = 0;
             double timePerMsg = 0;
-            long totTimeAllowance = 0;
+            long totXportTimeMs = 0;
             Player tPlayer = null;
             foreach (string key in players.Keys)
             {
                 tPlayer = players[key];
                 msgCnt += tPlayer.msgTotalCnt;
-                totTimeAllowance += tPlayer.msgTotalXportTimeMs;
+                totXportTimeMs += tPlayer.msgTotalXportTimeMs;
             }
             if (msgCnt > 0)
             {
-                timePerMsg = totTimeAllowance / ((double)msgCnt);
+                timePerMsg = totXportTimeMs / ((double)msgCnt);
             }
             else
             {
@@ -104,7 +104,7 @@ namespace com.elbedex.Eds3
             }
             msgAvgTimeMs = timePerMsg;
             msgTotalCnt = msgCnt;
-            msgTotalXportTimeMs = totTimeAllowance;
+            msgTotalXportTimeMs = totXportTimeMs;
         }
 
         public void UpdateLaggedInactivePlayers()

@@ -47,7 +47,7 @@ namespace com.elbedex.Eds3
 
         public List<MsgStats> msgStats = null;
         public double msgAvgTimeMs = 0; //Stats
-        public int msgTotalCnt = 0; // Total piles handled
+        public int msgTotalCnt = 0; // Total messages handled
         public long msgTotalXportTimeMs = 0; // Total transport time
 
         public long lastCommTimeMs = 0;
@@ -105,15 +105,15 @@ namespace com.elbedex.Eds3
             int msgStatSize = msgStats.Count;
             int msgCnt = 0;
             double timePerMsg = 0;
-            long totTimeAllowance = 0;
+            long totXportTimeMs = 0;
             for (int i = 0; i < msgStatSize; ++i)
             {
                 msgCnt++;
-                totTimeAllowance += msgStats[i].diff;
+                totXportTimeMs += msgStats[i].diff;
             }
             if (msgCnt > 0)
             {
-                timePerMsg = totTimeAllowance / ((double)msgCnt);
+                timePerMsg = totXportTimeMs / ((double)msgCnt);
             }
             else
             {
@@ -121,7 +121,7 @@ namespace com.elbedex.Eds3
             }
             msgAvgTimeMs = timePerMsg;
             msgTotalCnt = msgCnt;
-            msgTotalXportTimeMs = totTimeAllowance;
+            msgTotalXportTimeMs = totXportTimeMs;
         }
 
         public override string ToString()
